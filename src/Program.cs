@@ -10,7 +10,9 @@ static class Program {
   Application.EnableVisualStyles();Application.SetCompatibleTextRenderingDefault(false);
   if(args.Length>0)return 2;
   // The Global namespace plus the user's SID allows one copy per user across all Windows sessions.
-  string name=@"Global\Elrador-"+WindowsIdentity.GetCurrent().User.Value;
+  // Mono has no SID for the user and throws NotImplementedException; its user name keys the mutex.
+  string user;try{user=WindowsIdentity.GetCurrent().User.Value;}catch(NotImplementedException){user=Environment.UserName;}
+  string name=@"Global\Elrador-"+user;
   // An abandoned mutex means an earlier copy exited while holding it, so this copy takes
   // ownership.
   using(Mutex single=new Mutex(false,name)){bool owned=false;try{try{owned=single.WaitOne(0);}

@@ -139,4 +139,47 @@ public static class Crypto {
  /// 605800 if highWater is not higher.
  /// </summary>
  public static bool Allows(Lease lease,long now,long highWater){return lease!=null&&lease.status=="active"&&now>=lease.issued-300&&now>=highWater-300&&Math.Max(now,highWater)<lease.expires;}}
+/// <summary>
+/// The licence check behind every generation and selection path. The vendor's public key is not
+/// part of these sources and none is made here: PublicKey stays empty, so Crypto.Verify refuses
+/// every licence and Require never passes. The device key and the saved licence live in the
+/// teacher's folder.
+/// </summary>
+public static class Gate {
+ const string PublicKey="";
+ static string Folder{get{return Path.Combine(Store.UserRoot,"Licence");}}
+ static string StateFile{get{return Path.Combine(Folder,"licence.json");}}
+ /// <summary>
+ /// The key is made once and kept, so Crypto.Device gives the same id on every run.
+ /// </summary>
+ public static string Device(){string file=Path.Combine(Folder,"device.xml");using(var key=Crypto.Rsa()){if(File.Exists(file))key.FromXmlString(File.ReadAllText(file));else{Directory.CreateDirectory(Folder);File.WriteAllText(file,key.ToXmlString(true));}return Crypto.Device(key);}}
+ static SavedState Saved(){try{return File.Exists(StateFile)?Crypto.Json.Deserialize<SavedState>(File.ReadAllText(StateFile)):null;}catch(Exception){return null;}}
+ /// <summary>
+ /// Null when nothing is saved or the saved envelope does not verify for this device.
+ /// </summary>
+ static Lease Verified(SavedState s){try{return s==null?null:Crypto.Verify(s.envelope,PublicKey,Device(),null);}catch(Exception){return null;}}
+ static bool Valid(SavedState s){return Crypto.Allows(Verified(s),Crypto.Now(),s==null?0:s.highWater);}
+ static void Write(SavedState s){Directory.CreateDirectory(Folder);Store.Save(StateFile,s);}
+ /// <summary>
+ /// Passing raises the high-water mark to now, so setting the clock back cannot extend the lease.
+ /// </summary>
+ public static void Require(){var s=Saved();if(!Valid(s))throw new InvalidOperationException("يتطلب التوليد والاختيار من البنك ترخيصًا صالحًا. افتح «الترخيص والمساعدة» ثم «التفعيل والتحقق». يمكنك فتح المسودات الموجودة وحفظها وتصديرها دون ترخيص.");s.highWater=Math.Max(s.highWater,Crypto.Now());Write(s);}
+ static string State(){var s=Saved();var l=Verified(s);if(s==null)return "لا يوجد ترخيص محفوظ.";if(l==null)return "الترخيص المحفوظ غير صالح لهذا الجهاز.";if(l.status=="revoked")return "الترخيص ملغى.";return Valid(s)?"مفعّل حتى "+new DateTime(1970,1,1,0,0,0,DateTimeKind.Utc).AddSeconds(l.expires).ToLocalTime().ToString("yyyy/MM/dd HH:mm"):"انتهت مدة الترخيص.";}
+ /// <summary>
+ /// The request code is the device id and a fresh nonce; the answer must carry that nonce. Nothing
+ /// is saved unless the answer verifies.
+ /// </summary>
+ public static void Show(IWin32Window owner){var b=new byte[16];using(var r=System.Security.Cryptography.RandomNumberGenerator.Create())r.GetBytes(b);string device=Device(),nonce=BitConverter.ToString(b).Replace("-","").ToLowerInvariant();
+  using(var f=new Form{Text="التفعيل والتحقق",Width=860,Height=600,RightToLeft=RightToLeft.Yes,RightToLeftLayout=true}){CalnoTro.UiTheme.Configure(f);var panel=new FlowLayoutPanel{Dock=DockStyle.Fill,FlowDirection=FlowDirection.TopDown,WrapContents=false,AutoScroll=true,Padding=new Padding(12)};f.Controls.Add(panel);
+   Func<string,Label> label=t=>new Label{Text=t,AutoSize=true,MaximumSize=new Size(780,0),Margin=new Padding(5)};var state=label(State());var message=label("");
+   var answer=new TextBox{Multiline=true,Width=780,Height=140,ScrollBars=ScrollBars.Vertical,AccessibleName="رد الترخيص"};var verify=new Button{Text="تحقق واحفظ",AutoSize=true};var close=new Button{Text="إغلاق",AutoSize=true,DialogResult=DialogResult.Cancel};
+   panel.Controls.AddRange(new Control[]{label("معرّف الجهاز"),new TextBox{Text=device,ReadOnly=true,Width=780,AccessibleName="معرّف الجهاز"},state,label("رمز الطلب: أرسله إلى المورد للحصول على رد الترخيص"),new TextBox{Text=device+"."+nonce,ReadOnly=true,Width=780,AccessibleName="رمز الطلب"},label("الصق رد الترخيص"),answer,verify,message,close});
+   verify.Click+=(s,e)=>{try{var envelope=Crypto.Json.Deserialize<Envelope>(answer.Text);Crypto.Verify(envelope,PublicKey,device,nonce);var old=Saved();Write(new SavedState{envelope=envelope,highWater=Math.Max(old==null?0:old.highWater,Crypto.Now())});message.Text="حُفظ الترخيص.";state.Text=State();}catch(Exception ex){message.Text="لم يُقبل رد الترخيص ولم يُحفظ شيء: "+ex.Message;}};
+   f.CancelButton=close;CalnoTro.UiTheme.Apply(f);f.ShowDialog(owner);}}
+ /// <summary>
+ /// Opens the dialog once when the form is first shown without a valid licence. Closing it leaves
+ /// everything the gate does not guard usable.
+ /// </summary>
+ public static void Attach(Form form){form.Shown+=(s,e)=>{if(!Valid(Saved()))Show(form);};}
+}
 }

@@ -9,7 +9,7 @@ using System.Xml.Linq;
 namespace CalnoTro {
  public static class FinalTemplate {
   public static bool Supports(Item item){return AssessmentRules.IsSkill(item)||!item.Review.requires_source_stimulus;}
-  public const string TemplateHash="f9d7bf9540fb526300d40d102f9446deff9e2658eba3299397cf9cb4dd1ef329";
+  public const string TemplateHash="d2ac9d144f23619e6fa476322a33febbd6d55775a7e2aeef7e33ee3332bdb26b";
   static readonly XNamespace W="http://schemas.openxmlformats.org/wordprocessingml/2006/main";
   public static void Metadata(Plan p){
    // The second year must follow the first: 2026/2027 passes, 2026/2028 fails.

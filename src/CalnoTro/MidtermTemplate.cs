@@ -129,7 +129,7 @@ namespace CalnoTro
             Validate(bank, d);
             string base_ = answers ? "guide.docx" : "exam-original-layout.docx";
             string template = Path.Combine(Store.Root, "templates", base_);
-            string expected = answers ? "f33c59be0234183d51382ce79877817298838655260b68a56139ed75dc53354c" : "6ef7d959b413bc7b2f7ae8db8811d883d3dfcd9e545dc56ad20f9380d62aca8f";
+            string expected = answers ? "ea4b4302309db96ffbf3458495b5ecff517efdaf86a08ee6bdbfaad7eb70efc1" : "92a5514583dabb65d3fce276670a2cc10bd149de2fa4eb0372202fdeb7ad367e";
             if (!File.Exists(template) || Bank.Hash(template) != expected) throw new InvalidDataException("قالب منتصف الفصل الأصلي مفقود أو تغيرت بصمته.");
             var values = new Dictionary<string, string>
             {

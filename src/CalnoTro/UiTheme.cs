@@ -25,14 +25,16 @@ namespace CalnoTro
             // at most 1342×704).
             f.Size = new Size(Math.Min(f.Width, work.Width - 24), Math.Min(f.Height, work.Height - 24));
         }
+        // Deferred so it runs after the DPI rescaling finishes.
+        private static void WatchDpi(Form f) { f.DpiChanged += (s, e) => f.BeginInvoke((Action)(() => Fit(f))); }
         public static void Configure(Form f)
         {
             Branding.ApplyIcon(f);
             // This waits for Shown, because the form's screen is known only once it has been
             // placed.
             f.Shown += (s, e) => Fit(f);
-            // Deferred so it runs after the DPI rescaling finishes.
-            f.DpiChanged += (s, e) => f.BeginInvoke((Action)(() => Fit(f)));
+            // Mono's Windows Forms has no DpiChanged, so the handler is attached only where the event exists.
+            if (typeof(Form).GetEvent("DpiChanged") != null) WatchDpi(f);
             f.AutoScaleDimensions = new SizeF(96, 96); f.AutoScaleMode = AutoScaleMode.Dpi;
             // Fit may shrink this 860×540 minimum on small screens.
             f.Font = new Font("Tahoma", 10); f.BackColor = Ivory; f.ForeColor = Ink; f.MinimumSize = new Size(860, 540);

@@ -75,6 +75,11 @@ public static class SafeDocuments {
 }
 public sealed class StableJson:JavaScriptSerializer{public string Serialize(object value){return base.Serialize(Ordered(value,0));}
     /// <summary>
+    /// Mono's reader refuses the bare null that Serialize writes for a null value; it reads as null,
+    /// as on .NET.
+    /// </summary>
+    public new object DeserializeObject(string input){return input=="null"?null:base.DeserializeObject(input);}
+    /// <summary>
     /// Strings are returned here, before the IEnumerable branch below, so they are never split into
     /// characters. Nesting beyond 64 levels throws.
     /// </summary>
