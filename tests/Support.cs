@@ -43,3 +43,15 @@ static class Support {
   using (var z = System.IO.Compression.ZipFile.OpenRead(docx)) using (var s = z.GetEntry(part).Open()) return string.Concat(System.Xml.Linq.XDocument.Load(s).Descendants().Where(e => e.Name.LocalName == "t").Select(e => e.Value));
  }
 }
+
+/// <summary>
+/// Runs act on the next modal dialog once it is open, from a timer of the dialog's own loop.
+/// </summary>
+static class Dialogs {
+ public static void OnNext(System.Action<System.Windows.Forms.Form> act) {
+  var t = new System.Windows.Forms.Timer { Interval = 50 };
+  t.Tick += (s, e) => { var f = System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().LastOrDefault(x => x.Modal); if (f == null) return; t.Stop(); t.Dispose(); act(f); };
+  t.Start();
+ }
+ public static System.Collections.Generic.IEnumerable<System.Windows.Forms.Control> All(System.Windows.Forms.Control root) { foreach (System.Windows.Forms.Control c in root.Controls) { yield return c; foreach (var x in All(c)) yield return x; } }
+}

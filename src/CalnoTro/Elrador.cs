@@ -158,7 +158,7 @@ public static class PersonalRules
   static string Canonical(object v)
   {
     // Keys are sorted ordinally, so the digest does not depend on property order.
-    if(v==null)return "null"; var d=v as System.Collections.Generic.IDictionary<string,object>; if(d!=null)return "{"+string.Join(",",d.Keys.OrderBy(k=>k,StringComparer.Ordinal).Select(k=>Store.Json.Serialize(k)+":"+Canonical(d[k]))+"}"); var a=v as object[]; if(a!=null)return "["+string.Join(",",a.Select(Canonical))+"]"; return Store.Json.Serialize(v);
+    if(v==null)return "null"; var d=v as System.Collections.Generic.IDictionary<string,object>; if(d!=null)return "{"+string.Join(",",d.Keys.OrderBy(k=>k,StringComparer.Ordinal).Select(k=>Store.Json.Serialize(k)+":"+Canonical(d[k])))+"}"; var a=v as object[]; if(a!=null)return "["+string.Join(",",a.Select(Canonical))+"]"; return Store.Json.Serialize(v);
   }
   public static void Teacher(Item i)
   {
