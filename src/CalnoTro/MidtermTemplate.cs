@@ -129,7 +129,7 @@ namespace CalnoTro
             Validate(bank, d);
             string base_ = answers ? "guide.docx" : "exam-original-layout.docx";
             string template = Path.Combine(Store.Root, "templates", base_);
-            string expected = answers ? "ea4b4302309db96ffbf3458495b5ecff517efdaf86a08ee6bdbfaad7eb70efc1" : "92a5514583dabb65d3fce276670a2cc10bd149de2fa4eb0372202fdeb7ad367e";
+            string expected = answers ? "92fa2d717087713d0e587b8c9c0dc560dbc3b75c2c31d8bea5108aa38a13b412" : "92a5514583dabb65d3fce276670a2cc10bd149de2fa4eb0372202fdeb7ad367e";
             if (!File.Exists(template) || Bank.Hash(template) != expected) throw new InvalidDataException("قالب منتصف الفصل الأصلي مفقود أو تغيرت بصمته.");
             var values = new Dictionary<string, string>
             {
