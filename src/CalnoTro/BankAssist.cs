@@ -164,7 +164,7 @@ public static class Gate {
  /// Passing raises the high-water mark to now, so setting the clock back cannot extend the lease.
  /// </summary>
  public static void Require(){var s=Saved();if(!Valid(s))throw new InvalidOperationException("يتطلب التوليد والاختيار من البنك ترخيصًا صالحًا. افتح «الترخيص والمساعدة» ثم «التفعيل والتحقق». يمكنك فتح المسودات الموجودة وحفظها وتصديرها دون ترخيص.");s.highWater=Math.Max(s.highWater,Crypto.Now());Write(s);}
- static string State(){var s=Saved();var l=Verified(s);if(s==null)return "لا يوجد ترخيص محفوظ.";if(l==null)return "الترخيص المحفوظ غير صالح لهذا الجهاز.";if(l.status=="revoked")return "الترخيص ملغى.";return Valid(s)?"مفعّل حتى "+new DateTime(1970,1,1,0,0,0,DateTimeKind.Utc).AddSeconds(l.expires).ToLocalTime().ToString("yyyy/MM/dd HH:mm"):"انتهت مدة الترخيص.";}
+ static string State(){var s=Saved();var l=Verified(s);if(s==null)return "لا يوجد ترخيص محفوظ.";if(l==null)return "الترخيص المحفوظ غير صالح لهذا الجهاز.";if(l.status=="revoked")return "الترخيص ملغى.";return Crypto.Allows(l,Crypto.Now(),s.highWater)?"مفعّل حتى "+new DateTime(1970,1,1,0,0,0,DateTimeKind.Utc).AddSeconds(l.expires).ToLocalTime().ToString("yyyy/MM/dd HH:mm"):"انتهت مدة الترخيص.";}
  /// <summary>
  /// The request code is the device id and a fresh nonce; the answer must carry that nonce. Nothing
  /// is saved unless the answer verifies.

@@ -9,7 +9,6 @@ namespace CalnoTro {
  /// </summary>
  public sealed class AlternativeChoice { public Item[] Candidates, Remaining; public bool Exhausted; public int DirectCount, CompoundCount; }
  public static class QuestionAlternatives {
-  static string Family(Bank b, string id) { string f; return b.Families.TryGetValue(id, out f) ? f : "id:" + id; }
   /// <summary>
   /// Alternatives keep the grade, unit, kind, depth and marks of the question at index, come from
   /// the plan's sources, and repeat no id, prompt or semantic family of the other questions. The
@@ -19,9 +18,9 @@ namespace CalnoTro {
    var current = draft.Questions[index]; var source = bank.Resolve(current); var others = draft.Questions.Where((q, i) => i != index).ToArray();
    var ids = new HashSet<string>(draft.Questions.Select(q => q.Id));
    var prompts = new HashSet<string>(others.SelectMany(q => new[] { QuestionSelection.PromptKey(q.Prompt), QuestionSelection.PromptKey(bank.Resolve(q)) }));
-   var families = new HashSet<string>(others.Select(q => Family(bank, q.Id)));
+   var families = new HashSet<string>(others.Select(q => QuestionSelection.Family(bank, q.Id)));
    bool loneSkill = AssessmentRules.IsSkill(source) && !others.Any(q => AssessmentRules.IsSkill(bank.Resolve(q)));
-   var compatible = bank.Filter(draft.Plan, true, stimuli).Where(q => Blueprint.Eligible(q) && q.Review.grade == source.Review.grade && ManualSelection.Key(q) == ManualSelection.Key(source) && ManualSelection.Marks(q) == ManualSelection.Marks(source) && !ids.Contains(q.Id) && !prompts.Contains(QuestionSelection.PromptKey(q)) && !families.Contains(Family(bank, q.Id)) && (!loneSkill || AssessmentRules.IsSkill(q))).ToArray();
+   var compatible = bank.Filter(draft.Plan, true, stimuli).Where(q => Blueprint.Eligible(q) && q.Review.grade == source.Review.grade && ManualSelection.Key(q) == ManualSelection.Key(source) && ManualSelection.Marks(q) == ManualSelection.Marks(source) && !ids.Contains(q.Id) && !prompts.Contains(QuestionSelection.PromptKey(q)) && !families.Contains(QuestionSelection.Family(bank, q.Id)) && (!loneSkill || AssessmentRules.IsSkill(q))).ToArray();
    var candidates = compatible.Where(q => draft.Plan.AllowCompound || !QuestionSelection.Compound(q)).ToArray();
    var usedIds = new HashSet<string>(current.AlternativeIds ?? new string[0]); var usedPrompts = new HashSet<string>(current.AlternativePrompts ?? new string[0]);
    var remaining = candidates.Where(q => !usedIds.Contains(q.Id) && !usedPrompts.Contains(QuestionSelection.PromptKey(q))).ToArray();

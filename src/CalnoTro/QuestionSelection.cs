@@ -17,7 +17,10 @@ namespace CalnoTro {
   /// An essay whose marking has the two parts أ and ب.
   /// </summary>
   public static bool Compound(Item q) { var a = q.Raw.Assessment; return q.Review.type != "mcq" && a != null && a.Sections != null && a.Sections.Length == 2 && a.Sections[0].Label == "أ" && a.Sections[1].Label == "ب"; }
-  static string Family(Bank b, Item q) { string f; return b.Families.TryGetValue(q.Id, out f) ? f : "id:" + q.Id; }
+  /// <summary>
+  /// A question the families file does not list is a family of its own.
+  /// </summary>
+  internal static string Family(Bank b, string id) { string f; return b.Families.TryGetValue(id, out f) ? f : "id:" + id; }
   /// <summary>
   /// Direct, comparison and compound counts of the eligible candidates in the row's unit, depth and
   /// kind. Distinct prompts are counted, as Blueprint.Available does.
@@ -39,11 +42,11 @@ namespace CalnoTro {
    var rng = new Random(seed);
    var keys = plan.Rows.GroupBy(Blueprint.Key).Select(g => new { Key = g.Key, Need = g.Sum(r => r.Count), Pool = qualified.Where(q => ManualSelection.Key(q) == g.Key && (plan.AllowCompound || !Compound(q))).OrderBy(q => rng.Next()).ToArray() }).ToArray();
    // A key whose pool holds fewer distinct prompts or families than it needs can never be filled.
-   if (keys.Any(k => k.Pool.Select(PromptKey).Distinct().Count() < k.Need || k.Pool.Select(q => Family(bank, q)).Distinct().Count() < k.Need)) return null;
+   if (keys.Any(k => k.Pool.Select(PromptKey).Distinct().Count() < k.Need || k.Pool.Select(q => Family(bank, q.Id)).Distinct().Count() < k.Need)) return null;
    var order = keys.OrderBy(k => k.Pool.Length - k.Need).ToArray();
    var chosen = new List<Item>(); var prompts = new HashSet<string>(); var families = new HashSet<string>(); int budget = 200000;
-   Func<Item, bool> take = q => { if (prompts.Contains(PromptKey(q)) || families.Contains(Family(bank, q))) return false; prompts.Add(PromptKey(q)); families.Add(Family(bank, q)); chosen.Add(q); return true; };
-   Action<Item> drop = q => { prompts.Remove(PromptKey(q)); families.Remove(Family(bank, q)); chosen.Remove(q); };
+   Func<Item, bool> take = q => { string p = PromptKey(q), f = Family(bank, q.Id); if (prompts.Contains(p) || families.Contains(f)) return false; prompts.Add(p); families.Add(f); chosen.Add(q); return true; };
+   Action<Item> drop = q => { prompts.Remove(PromptKey(q)); families.Remove(Family(bank, q.Id)); chosen.Remove(q); };
    Func<int, int, int, bool> fill = null;
    fill = (k, from, left) => {
     if (--budget < 0) return false;
@@ -66,7 +69,7 @@ namespace CalnoTro {
   /// </summary>
   public static string FamilyNotice(Bank bank, Draft draft) {
    if (bank.Families.Count == 0) return "لا يوجد ملف عائلات دلالية لهذا الصف؛ يُمنع تكرار نص السؤال فقط.";
-   var groups = draft.Questions.Select((q, i) => new { Family = Family(bank, bank.Resolve(q)), Number = i + 1 }).GroupBy(x => x.Family).ToArray();
+   var groups = draft.Questions.Select((q, i) => new { Family = Family(bank, q.Id), Number = i + 1 }).GroupBy(x => x.Family).ToArray();
    var shared = groups.Where(g => g.Count() > 1).Select(g => string.Join(" و", g.Select(x => x.Number))).ToArray();
    return "العائلات الدلالية: " + groups.Length + " عائلة" + (shared.Length == 0 ? " دون تكرار." : "؛ أسئلة من عائلة واحدة: " + string.Join("، ", shared) + " (الإضافة اليدوية لا تفحص العائلات).");
   }
