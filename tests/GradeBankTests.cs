@@ -32,6 +32,9 @@ public class GradeBankTests {
    Assert.Equal("G8-U1-E07", ((Item)grid.Rows.Cast<DataGridViewRow>().Single().Tag).Id);
    grid.Rows[0].Selected = true;
    Assert.Contains("ارتباط جزئي بالنتاج؛ لا يدل على تحقق النتاج كاملًا", Support.Field<TextBox>(form, "preview").Text);
+   Support.Field<DataGridView>(form, "blueprintGrid").Rows.Add(1, "مقالي", 2, 0, 0);
+   Dialogs.OnNext(f => f.Close()); Support.Field<TextBox>(form, "search").Text = "G8";
+   Assert.StartsWith("لم تتم العملية: حدد الوحدة والعمق", Support.Field<Label>(form, "status").Text);
   }
  }
  [Fact] public void ABankWhoseBytesDifferFromItsPinIsRefused() {
