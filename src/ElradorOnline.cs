@@ -125,7 +125,7 @@ public static class WordExport
   try
   {
    // ToList is needed because each entry is deleted and recreated inside the loop.
-   using(var z=ZipFile.Open(tmp,ZipArchiveMode.Update))foreach(var entry in z.Entries.Where(z2=>z2.FullName.StartsWith("word/")&&z2.FullName.EndsWith(".xml")).ToList())
+   using(var z=ZipFile.Open(tmp,ZipArchiveMode.Update))foreach(var entry in z.Entries.Where(part=>part.FullName.StartsWith("word/")&&part.FullName.EndsWith(".xml")).ToList())
    {
     XDocument x;using(var rs=entry.Open())x=SafeDocuments.Xml(rs);
     // Parts with no marker are left untouched.

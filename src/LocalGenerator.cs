@@ -81,13 +81,13 @@ public static class LocalGenerator {
   // One timeline per left-out era, so N eras give N items of N-1 eras each. The prompt lists them
   // reversed and the answer in stored order, so stored order is the expected chronology.
   for(int omit=0;omit<k.Eras.Count;omit++){
-   var five=k.Eras.Where((e,i)=>i!=omit).ToArray();var q=Make("timeline-"+omit,"eras",2,43,2,"essay",
-    "رتب العصور الآتية على الخط الزمني من الأقدم إلى الأحدث: "+string.Join("، ",five.Reverse().Select(e=>e.Name))+".",
-    string.Join("؛ ",five.Select(e=>e.Date+": "+e.Name))+". درجة لكل موضع صحيح.");
+   var kept=k.Eras.Where((e,i)=>i!=omit).ToArray();var q=Make("timeline-"+omit,"eras",2,43,2,"essay",
+    "رتب العصور الآتية على الخط الزمني من الأقدم إلى الأحدث: "+string.Join("، ",kept.Reverse().Select(e=>e.Name))+".",
+    string.Join("؛ ",kept.Select(e=>e.Date+": "+e.Name))+". درجة لكل موضع صحيح.");
    q.Skill="timeline";
    // Any date not starting with 3200, 2800 or 2065 is tagged "hyksos".
-   q.ContentKeys=new[]{"eras"}.Concat(five.Select(e=>e.Date.StartsWith("3200")?"unification":e.Date.StartsWith("2800")?"pyramids":e.Date.StartsWith("2065")?"middle-kingdom":"hyksos")).ToArray();
-   q.TimelineDates=five.Select(e=>e.Date).ToArray();q.SourceExcerpt=string.Join("؛ ",five.Select(e=>e.Name+": "+e.Date));q.Outcome="يوزع العصور على خط زمني";list.Add(q);}
+   q.ContentKeys=new[]{"eras"}.Concat(kept.Select(e=>e.Date.StartsWith("3200")?"unification":e.Date.StartsWith("2800")?"pyramids":e.Date.StartsWith("2065")?"middle-kingdom":"hyksos")).ToArray();
+   q.TimelineDates=kept.Select(e=>e.Date).ToArray();q.SourceExcerpt=string.Join("؛ ",kept.Select(e=>e.Name+": "+e.Date));q.Outcome="يوزع العصور على خط زمني";list.Add(q);}
   // A styled question needs at least one key; the first is its concept.
   foreach(var s in k.StyledQuestions??new List<StyledQuestion>()){var q=Make(s.Id,s.Keys[0],s.Unit,s.Page,1,"mcq",s.Text,s.Answer);q.Options=s.Options;q.ContentKeys=s.Keys;q.SourceExcerpt=s.Answer;list.Add(q);}
   // Substring(4) drops the four characters of "فسر ".

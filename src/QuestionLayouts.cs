@@ -35,11 +35,11 @@ public static class QuestionLayouts{
   // 1152.
   var gridOld=t.Element(W+"tblGrid");if(gridOld!=null)gridOld.Remove();t.Add(new XElement(W+"tblGrid",new[]{width*28/100,width*36/100,width*36/100}.Select(n=>new XElement(W+"gridCol",new XAttribute(W+"w",n)))));
   Action<XElement,string[],bool> fill=(row,texts,isHeader)=>{
-   var trp2=row.Element(W+"trPr");if(trp2==null){trp2=new XElement(W+"trPr");row.AddFirst(trp2);}
-   trp2.Elements(W+"trHeight").Remove();
-   trp2.Add(new XElement(W+"cantSplit"));
+   var trPr=row.Element(W+"trPr");if(trPr==null){trPr=new XElement(W+"trPr");row.AddFirst(trPr);}
+   trPr.Elements(W+"trHeight").Remove();
+   trPr.Add(new XElement(W+"cantSplit"));
    // Student rows get a minimum height, and a single comparison point gets a taller row.
-   if(!isHeader&&!guide)trp2.Add(new XElement(W+"trHeight",new XAttribute(W+"val",q.ComparisonPoints==1?700:580),new XAttribute(W+"hRule","atLeast")));
+   if(!isHeader&&!guide)trPr.Add(new XElement(W+"trHeight",new XAttribute(W+"val",q.ComparisonPoints==1?700:580),new XAttribute(W+"hRule","atLeast")));
    var cells=row.Elements(W+"tc").ToArray();
    for(int i=0;i<3;i++){var tcPr=cells[i].Element(W+"tcPr");
     // Everything in the cell except tcPr is discarded before the new paragraph goes in.

@@ -37,11 +37,11 @@ namespace CalnoTro
                     k => bd.ContainsKey(k.Key) && Same(k.Value, bd[k.Key]));
             }
             var aa = a as object[];
-            var bx = b as object[];
-            if (aa != null || bx != null)
+            var ba = b as object[];
+            if (aa != null || ba != null)
             {
-                return aa != null && bx != null && aa.Length == bx.Length &&
-                    aa.Select((v, i) => Same(v, bx[i])).All(v => v);
+                return aa != null && ba != null && aa.Length == ba.Length &&
+                    aa.Select((v, i) => Same(v, ba[i])).All(v => v);
             }
             // A string or bool on either side needs an exact match. A number against a string is
             // never equal.

@@ -175,9 +175,9 @@ public Draft Generate(Plan plan, int seed, IDictionary<string,string> stimuli, b
             if (need > 0) throw new InvalidOperationException("الأسئلة المستقلة المتاحة للعمق " + depth + " لا تكفي للعدد المطلوب ضمن الصف والوحدات والنوع. خفّض العدد أو أرفق المحفزات المطلوبة.");
         }
     }
-    var d0 = new Draft { BankRevision = Revision, Plan = Store.Clone(plan) };
-    foreach (var q in selected) d0.Questions.Add(Create(q, stimuli));
-    ValidateDraft(d0, true); return d0;
+    var draft = new Draft { BankRevision = Revision, Plan = Store.Clone(plan) };
+    foreach (var q in selected) draft.Questions.Add(Create(q, stimuli));
+    ValidateDraft(draft, true); return draft;
 }
 public static DraftQuestion Create(Item q, IDictionary<string,string> stimuli) {
     var dq = new DraftQuestion {
@@ -196,7 +196,7 @@ public void ValidateDraft(Draft d, bool export) {
     // results are never reused across drafts or bank changes, and the finally block restores the
     // previous one. The export checks below call Resolve again for every question and hit this
     // cache.
-    var deferred=resolutionCache; resolutionCache=new Dictionary<DraftQuestion,Item>(); try {
+    var previous=resolutionCache; resolutionCache=new Dictionary<DraftQuestion,Item>(); try {
     if(d==null||d.Format!="elrador-draft-v1"||d.Questions==null||d.Questions.Count>60)throw new InvalidDataException("مسودة غير صالحة.");
     ValidatePlan(d.Plan,export);
     // A draft from another bank revision is accepted only when every question carries its own
@@ -220,6 +220,6 @@ public void ValidateDraft(Draft d, bool export) {
         if (d.Plan.UnitCounts.Any(n => n > 0) && !Enumerable.Range(1, 6).All(u => d.Questions.Count(q => Resolve(q).Review.unit == u) == d.Plan.UnitCounts[u - 1])) throw new InvalidOperationException("الاختيار اليدوي لا يطابق توزيع الأسئلة على الوحدات.");
         if (!Enumerable.Range(1, 3).All(depth => d.Questions.Count(q => Resolve(q).Review.dok == depth) == d.Plan.DepthCounts[depth - 1])) throw new InvalidOperationException("الاختيار اليدوي لا يطابق أعداد الأعماق المحددة. عدّل الاختيار أو الإعدادات.");
     }
-    } finally { resolutionCache=deferred; }
+    } finally { resolutionCache=previous; }
 }
 }}

@@ -127,8 +127,8 @@ namespace CalnoTro
         public static void Export(Bank bank, Draft d, string path, bool answers)
         {
             Validate(bank, d);
-            string base_ = answers ? "guide.docx" : "exam-original-layout.docx";
-            string template = Path.Combine(Store.Root, "templates", base_);
+            string templateFile = answers ? "guide.docx" : "exam-original-layout.docx";
+            string template = Path.Combine(Store.Root, "templates", templateFile);
             string expected = answers ? "92fa2d717087713d0e587b8c9c0dc560dbc3b75c2c31d8bea5108aa38a13b412" : "92a5514583dabb65d3fce276670a2cc10bd149de2fa4eb0372202fdeb7ad367e";
             if (!File.Exists(template) || Bank.Hash(template) != expected) throw new InvalidDataException("قالب منتصف الفصل الأصلي مفقود أو تغيرت بصمته.");
             var values = new Dictionary<string, string>

@@ -79,7 +79,7 @@ namespace CalnoTro
                 }
                 if (c is TabPage) c.BackColor = Ivory;
                 if (c is ListBox lb) { lb.BackColor = Color.White; lb.ForeColor = Ink; lb.BorderStyle = BorderStyle.FixedSingle; lb.ItemHeight = 28; }
-                if (c is TabControl tab2) { tab2.Padding = new Point(18, 9); tab2.Font = new Font("Tahoma", 10); }
+                if (c is TabControl tabControl) { tabControl.Padding = new Point(18, 9); tabControl.Font = new Font("Tahoma", 10); }
                 Apply(c);
             }
         }
