@@ -80,8 +80,8 @@ public static class Engine
   // time.
   var ex=new Exam{School=school,Title=title,Year=spec.Year,Created=DateTime.Now.ToString("s"),
    Specification=Store.Clone(spec),Questions=chosen,
-   ExamTemplate=Convert.ToBase64String(SafeDocuments.Bytes(Store.Template("exam.docx"),30000000)),
-   GuideTemplate=Convert.ToBase64String(SafeDocuments.Bytes(Store.Template("guide.docx"),30000000))};
+   ExamTemplate=Convert.ToBase64String(SafeDocuments.Bytes(Store.Template("exam.docx"),SafeDocuments.MaxFile)),
+   GuideTemplate=Convert.ToBase64String(SafeDocuments.Bytes(Store.Template("guide.docx"),SafeDocuments.MaxFile))};
   // Per-slot checks cannot see repeats across slots, so the whole exam is checked again after
   // selection.
   var issues=Validate(ex);if(issues.Count>0)throw new Exception(string.Join(Environment.NewLine,issues));

@@ -15,7 +15,7 @@ public class LegacyTests {
   var pools = spec.Slots.Select((slot, i) => bank.Where(q => Engine.Error(q, slot) == "" && (i == skill ? q.Skill == "timeline" : string.IsNullOrEmpty(q.Skill))).ToList()).ToArray();
   var chosen = BalancedSelection.Select(spec, pools, new Random(seed), skill); ChoiceOrder.Apply(chosen);
   return new Exam { School = "مدرسة التجربة", Title = spec.Title, Year = spec.Year, Specification = spec, Questions = chosen,
-   ExamTemplate = Convert.ToBase64String(SafeDocuments.Bytes(Store.Template("exam.docx"), 30000000)), GuideTemplate = Convert.ToBase64String(SafeDocuments.Bytes(Store.Template("guide.docx"), 30000000)) };
+   ExamTemplate = Convert.ToBase64String(SafeDocuments.Bytes(Store.Template("exam.docx"), SafeDocuments.MaxFile)), GuideTemplate = Convert.ToBase64String(SafeDocuments.Bytes(Store.Template("guide.docx"), SafeDocuments.MaxFile)) };
  }
  [Fact] public void TheOlderEngineBuildsItsBankAndAValidExam() {
   var bank = LocalGenerator.LoadBank();

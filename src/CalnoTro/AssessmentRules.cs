@@ -81,7 +81,7 @@ namespace CalnoTro
                 // disclaimer. Textbook points need both page numbers, and those pages must appear
                 // in the review's source lists.
                 Check(s != null && s.Text == q.AnswerPoints[i] && (item.TeacherAuthored
-                    ? !s.Verbatim && s.Verification == "إعداد أو تعديل المعلم — ليس اقتباسًا حرفيًا موثقًا من الكتاب"
+                    ? !s.Verbatim && s.Verification == PersonalRules.Notice
                     : s.Verbatim && s.PrintedPage > 0 && s.PdfPage > 0 &&
                         !string.IsNullOrWhiteSpace(s.Verification) &&
                         (item.Review.source_pdf_pages ?? new int[0]).Contains(s.PdfPage) &&

@@ -80,11 +80,11 @@ namespace CalnoTro {
  public static class SharedExport {
   static readonly System.Xml.Linq.XNamespace W = "http://schemas.openxmlformats.org/wordprocessingml/2006/main", REL = "http://schemas.openxmlformats.org/package/2006/relationships", CT = "http://schemas.openxmlformats.org/package/2006/content-types";
   public static string Outcome(Item item) {
-   return !item.TeacherAuthored ? OutcomeAlignment.Display(item) : "إعداد أو تعديل المعلم — ليس اقتباسًا حرفيًا موثقًا من الكتاب";
+   return !item.TeacherAuthored ? OutcomeAlignment.Display(item) : PersonalRules.Notice;
   }
   public static string Outcome(Item item, DraftQuestion selected) {
    // An edited question loses the verbatim outcome label, just like a teacher-written one.
-   return !item.TeacherAuthored && !selected.Edited ? OutcomeAlignment.Display(item) : "إعداد أو تعديل المعلم — ليس اقتباسًا حرفيًا موثقًا من الكتاب";
+   return !item.TeacherAuthored && !selected.Edited ? OutcomeAlignment.Display(item) : PersonalRules.Notice;
   }
   public static string GuidePrompt(Item item, DraftQuestion selected) {
    return selected.Prompt + ((item.Raw.Skill == "timeline" || item.Review.type == "timeline") && item.Raw.TimelineDates != null && item.Raw.TimelineDates.Length != 0 ? " — الأزمنة المعطاة: " + string.Join("، ", item.Raw.TimelineDates) : "");

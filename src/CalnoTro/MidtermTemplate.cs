@@ -54,7 +54,7 @@ namespace CalnoTro
                 DraftQuestion q = d.Questions[i];
                 Item item = bank.Resolve(q);
                 var lines = new List<string>();
-                if (item.TeacherAuthored || q.Edited) lines.Add("إعداد أو تعديل المعلم — ليس اقتباسًا حرفيًا موثقًا من الكتاب");
+                if (item.TeacherAuthored || q.Edited) lines.Add(PersonalRules.Notice);
                 if (d.BankRevision != bank.Revision) lines.Add("لقطة محفوظة من إصدار سابق؛ لم تعد مطابقتها بالبنك الحالي");
                 // The outcome note appears only for unedited bank questions that have a link.
                 if (item.OutcomeLink != null && !item.TeacherAuthored && !q.Edited && !string.IsNullOrEmpty(SharedExport.Outcome(item, q))) lines.Add(SharedExport.Outcome(item, q));

@@ -193,7 +193,7 @@ namespace CalnoTro
                         body.Add(P("الصف "+q.grade+" | الوحدة "+q.unit+" | الدرس "+q.lesson+" | العمق "+q.dok,size:20));
                         if(item.TeacherAuthored&&!string.IsNullOrEmpty(item.OriginalSource)) Text(body,"مرجع السؤال قبل تعديل المعلم: "+item.OriginalSource);
                         // Flags a draft whose saved bank revision differs from the current bank.
-                        Text(body,"المصدر: "+(item.TeacherAuthored?"إعداد أو تعديل المعلم — ليس اقتباسًا حرفيًا موثقًا من الكتاب":q.source_file)+(draft.BankRevision!=bank.Revision?" — لقطة محفوظة من إصدار سابق؛ لم تعد مطابقتها بالبنك الحالي":"")+" | صفحات PDF: "+string.Join("، ",q.source_pdf_pages??new int[0])+" | الصفحات المطبوعة: "+string.Join("، ",q.source_printed_pages??new int[0]));
+                        Text(body,"المصدر: "+(item.TeacherAuthored?PersonalRules.Notice:q.source_file)+(draft.BankRevision!=bank.Revision?" — لقطة محفوظة من إصدار سابق؛ لم تعد مطابقتها بالبنك الحالي":"")+" | صفحات PDF: "+string.Join("، ",q.source_pdf_pages??new int[0])+" | الصفحات المطبوعة: "+string.Join("، ",q.source_printed_pages??new int[0]));
                         body.Add(P("النتاج: "+SharedExport.Outcome(item,d),size:20));
                         if(d.Edited) body.Add(P("نص عدّله المعلم؛ بيانات المصدر تشير إلى السؤال الأصلي.",size:20));
                     }
