@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
 using System.Linq;
+using System.Xml.Linq;
 
 namespace CalnoTro {
  public static class Blueprint {
@@ -78,7 +81,7 @@ namespace CalnoTro {
   }
  }
  public static class SharedExport {
-  static readonly System.Xml.Linq.XNamespace W = "http://schemas.openxmlformats.org/wordprocessingml/2006/main", REL = "http://schemas.openxmlformats.org/package/2006/relationships", CT = "http://schemas.openxmlformats.org/package/2006/content-types";
+  static readonly XNamespace W = "http://schemas.openxmlformats.org/wordprocessingml/2006/main", REL = "http://schemas.openxmlformats.org/package/2006/relationships", CT = "http://schemas.openxmlformats.org/package/2006/content-types";
   public static string Outcome(Item item) {
    return !item.TeacherAuthored ? OutcomeAlignment.Display(item) : PersonalRules.Notice;
   }
@@ -96,7 +99,7 @@ namespace CalnoTro {
    if (item.Raw.ComparisonPoints <= 0 || a == null || a.Sections.Length != 2) return selected.Prompt;
    return !AssessmentRules.HasSections(item.Raw) ? item.Raw.Text + "\nأ) " + a.Sections[0].Text : "أ) " + a.Sections[0].Text;
   }
-  public static IEnumerable<System.Xml.Linq.XElement> ComparisonBlocks(Item item, bool answers) {
+  public static IEnumerable<XElement> ComparisonBlocks(Item item, bool answers) {
    yield return GradeExport.Comparison(item, answers);
    Assessment a = item.Raw.Assessment;
    // The answer version leaves out part b and its writing line.
@@ -105,33 +108,33 @@ namespace CalnoTro {
     yield return GradeExport.P("........................................................................", false, false, 26);
    }
   }
-  public static System.Xml.Linq.XElement Timeline(Item item) {
+  public static XElement Timeline(Item item) {
    string[] slots = item.Raw.TimelineDates;
    // Right-to-left table of three 2800-dxa columns (8400 in total). The first row shows the
    // numbered dates and the second row gives blank answer lines. Rows cannot break across pages.
-   return new System.Xml.Linq.XElement(W + "tbl", new System.Xml.Linq.XElement(W + "tblPr", new System.Xml.Linq.XElement(W + "bidiVisual"), new System.Xml.Linq.XElement(W + "tblW", new System.Xml.Linq.XAttribute(W + "w", "8400"), new System.Xml.Linq.XAttribute(W + "type", "dxa")), new System.Xml.Linq.XElement(W + "tblBorders", new[] { "top", "bottom", "insideV" }.Select(n => new System.Xml.Linq.XElement(W + n, new System.Xml.Linq.XAttribute(W + "val", "single"), new System.Xml.Linq.XAttribute(W + "sz", "6"))))), new System.Xml.Linq.XElement(W + "tblGrid", Enumerable.Range(0, 3).Select(i => new System.Xml.Linq.XElement(W + "gridCol", new System.Xml.Linq.XAttribute(W + "w", "2800")))), new[] { false, true }.Select(blank => new System.Xml.Linq.XElement(W + "tr", new System.Xml.Linq.XElement(W + "trPr", new System.Xml.Linq.XElement(W + "cantSplit")), slots.Select((slot, i) => new System.Xml.Linq.XElement(W + "tc", new System.Xml.Linq.XElement(W + "tcPr", new System.Xml.Linq.XElement(W + "tcW", new System.Xml.Linq.XAttribute(W + "w", "2800"), new System.Xml.Linq.XAttribute(W + "type", "dxa"))), GradeExport.P(blank ? "........................" : (i + 1) + ") " + slot, false, false, 24))))));
+   return new XElement(W + "tbl", new XElement(W + "tblPr", new XElement(W + "bidiVisual"), new XElement(W + "tblW", new XAttribute(W + "w", "8400"), new XAttribute(W + "type", "dxa")), new XElement(W + "tblBorders", new[] { "top", "bottom", "insideV" }.Select(n => new XElement(W + n, new XAttribute(W + "val", "single"), new XAttribute(W + "sz", "6"))))), new XElement(W + "tblGrid", Enumerable.Range(0, 3).Select(i => new XElement(W + "gridCol", new XAttribute(W + "w", "2800")))), new[] { false, true }.Select(blank => new XElement(W + "tr", new XElement(W + "trPr", new XElement(W + "cantSplit")), slots.Select((slot, i) => new XElement(W + "tc", new XElement(W + "tcPr", new XElement(W + "tcW", new XAttribute(W + "w", "2800"), new XAttribute(W + "type", "dxa"))), GradeExport.P(blank ? "........................" : (i + 1) + ") " + slot, false, false, 24))))));
   }
-  public static System.Xml.Linq.XElement MarkBox() {
-   return new System.Xml.Linq.XElement(W + "tbl", new System.Xml.Linq.XElement(W + "tblPr", new System.Xml.Linq.XElement(W + "bidiVisual"), new System.Xml.Linq.XElement(W + "tblW", new System.Xml.Linq.XAttribute(W + "w", "900"), new System.Xml.Linq.XAttribute(W + "type", "dxa")), new System.Xml.Linq.XElement(W + "tblBorders", new[] { "top", "left", "bottom", "right" }.Select(n => new System.Xml.Linq.XElement(W + n, new System.Xml.Linq.XAttribute(W + "val", "single"), new System.Xml.Linq.XAttribute(W + "sz", "6"))))), new System.Xml.Linq.XElement(W + "tblGrid", new System.Xml.Linq.XElement(W + "gridCol", new System.Xml.Linq.XAttribute(W + "w", "900"))), new System.Xml.Linq.XElement(W + "tr", new System.Xml.Linq.XElement(W + "tc", new System.Xml.Linq.XElement(W + "tcPr", new System.Xml.Linq.XElement(W + "tcW", new System.Xml.Linq.XAttribute(W + "w", "900"), new System.Xml.Linq.XAttribute(W + "type", "dxa"))), GradeExport.P("/ 3", false, false, 22))));
+  public static XElement MarkBox() {
+   return new XElement(W + "tbl", new XElement(W + "tblPr", new XElement(W + "bidiVisual"), new XElement(W + "tblW", new XAttribute(W + "w", "900"), new XAttribute(W + "type", "dxa")), new XElement(W + "tblBorders", new[] { "top", "left", "bottom", "right" }.Select(n => new XElement(W + n, new XAttribute(W + "val", "single"), new XAttribute(W + "sz", "6"))))), new XElement(W + "tblGrid", new XElement(W + "gridCol", new XAttribute(W + "w", "900"))), new XElement(W + "tr", new XElement(W + "tc", new XElement(W + "tcPr", new XElement(W + "tcW", new XAttribute(W + "w", "900"), new XAttribute(W + "type", "dxa"))), GradeExport.P("/ 3", false, false, 22))));
   }
-  static System.Xml.Linq.XDocument Read(System.IO.Compression.ZipArchive z, string path) { using (var s = z.GetEntry(path).Open()) return SafeDocuments.Xml(s); }
+  static XDocument Read(ZipArchive z, string path) { using (var s = z.GetEntry(path).Open()) return SafeDocuments.Xml(s); }
   /// <summary>
   /// ZipArchive does not reject duplicate names, so the old entry is removed before it is
   /// rewritten.
   /// </summary>
-  static void Save(System.IO.Compression.ZipArchive z, string path, System.Xml.Linq.XDocument doc) { z.GetEntry(path).Delete(); using (var s = z.CreateEntry(path).Open()) doc.Save(s); }
-  public static System.Xml.Linq.XElement AddImage(System.IO.Compression.ZipArchive z, string png, int id) {
+  static void Save(ZipArchive z, string path, XDocument doc) { z.GetEntry(path).Delete(); using (var s = z.CreateEntry(path).Open()) doc.Save(s); }
+  public static XElement AddImage(ZipArchive z, string png, int id) {
    // For id 2 this gives "elradorSkill2" and "word/media/elrador-skill-2.png". The relationship target
    // is relative to the word folder.
    string rid = "elradorSkill" + id, part = "media/elrador-skill-" + id + ".png"; byte[] bytes = Convert.FromBase64String(png);
    var rels = Read(z, "word/_rels/document.xml.rels");
    // Reusing an id would overwrite an image reference, so it is refused.
-   if (rels.Root.Elements().Any(e => (string)e.Attribute("Id") == rid)) throw new System.IO.InvalidDataException("Image relationship collision");
+   if (rels.Root.Elements().Any(e => (string)e.Attribute("Id") == rid)) throw new InvalidDataException("Image relationship collision");
    using (var s = z.CreateEntry("word/" + part).Open()) s.Write(bytes, 0, bytes.Length);
-   rels.Root.Add(new System.Xml.Linq.XElement(REL + "Relationship", new System.Xml.Linq.XAttribute("Id", rid), new System.Xml.Linq.XAttribute("Type", "http://schemas.openxmlformats.org/officeDocument/2006/relationships/image"), new System.Xml.Linq.XAttribute("Target", part)));
+   rels.Root.Add(new XElement(REL + "Relationship", new XAttribute("Id", rid), new XAttribute("Type", "http://schemas.openxmlformats.org/officeDocument/2006/relationships/image"), new XAttribute("Target", part)));
    Save(z, "word/_rels/document.xml.rels", rels);
    // The png content type is registered only once per package.
-   var ct = Read(z, "[Content_Types].xml"); if (!ct.Root.Elements(CT + "Default").Any(e => (string)e.Attribute("Extension") == "png")) { ct.Root.Add(new System.Xml.Linq.XElement(CT + "Default", new System.Xml.Linq.XAttribute("Extension", "png"), new System.Xml.Linq.XAttribute("ContentType", "image/png"))); Save(z, "[Content_Types].xml", ct); }
+   var ct = Read(z, "[Content_Types].xml"); if (!ct.Root.Elements(CT + "Default").Any(e => (string)e.Attribute("Extension") == "png")) { ct.Root.Add(new XElement(CT + "Default", new XAttribute("Extension", "png"), new XAttribute("ContentType", "image/png"))); Save(z, "[Content_Types].xml", ct); }
    return GradeExport.ImageParagraph(rid, id, bytes);
   }
  }

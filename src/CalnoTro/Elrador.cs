@@ -1,29 +1,11 @@
 using System;
 using System.Collections.Generic;
-using System.Collections;
-using System.ComponentModel.Design;
-using System.Diagnostics.CodeAnalysis;
-using Microsoft.Win32;
-using System.Drawing.Design;
-using System.Drawing.Drawing2D;
-using System.Drawing.Text;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
-using System.Resources;
-using System.Runtime.CompilerServices;
-using System.Runtime.InteropServices;
-using System.Runtime.Serialization.Formatters.Binary;
 using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Security.Policy;
 using System.Text;
-using System.Web;
-using System.Web.Script.Serialization;
 using System.Xml;
-using System.Xml.Serialization;
-using System.Windows.Forms;
 
 [assembly:AssemblyVersion("0.15.2.0")]
 
@@ -158,7 +140,7 @@ public static class PersonalRules
   static string Canonical(object v)
   {
     // Keys are sorted ordinally, so the digest does not depend on property order.
-    if(v==null)return "null"; var d=v as System.Collections.Generic.IDictionary<string,object>; if(d!=null)return "{"+string.Join(",",d.Keys.OrderBy(k=>k,StringComparer.Ordinal).Select(k=>Store.Json.Serialize(k)+":"+Canonical(d[k])))+"}"; var a=v as object[]; if(a!=null)return "["+string.Join(",",a.Select(Canonical))+"]"; return Store.Json.Serialize(v);
+    if(v==null)return "null"; var d=v as IDictionary<string,object>; if(d!=null)return "{"+string.Join(",",d.Keys.OrderBy(k=>k,StringComparer.Ordinal).Select(k=>Store.Json.Serialize(k)+":"+Canonical(d[k])))+"}"; var a=v as object[]; if(a!=null)return "["+string.Join(",",a.Select(Canonical))+"]"; return Store.Json.Serialize(v);
   }
   public static void Teacher(Item i)
   {

@@ -2,8 +2,10 @@ using System;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Windows.Forms;
+using System.Xml.Linq;
 
 namespace CalnoTro
 {
@@ -83,9 +85,9 @@ namespace CalnoTro
     }
     public static class GradeExport
     {
-        static System.Xml.Linq.XNamespace W = "http://schemas.openxmlformats.org/wordprocessingml/2006/main", R = "http://schemas.openxmlformats.org/officeDocument/2006/relationships", REL = "http://schemas.openxmlformats.org/package/2006/relationships", CT = "http://schemas.openxmlformats.org/package/2006/content-types";
-        static System.Xml.Linq.XNamespace WP = "http://schemas.openxmlformats.org/drawingml/2006/wordprocessingDrawing", A = "http://schemas.openxmlformats.org/drawingml/2006/main", PIC = "http://schemas.openxmlformats.org/drawingml/2006/picture";
-        static System.Xml.Linq.XElement V(string name, string value) { return new System.Xml.Linq.XElement(W+name,new System.Xml.Linq.XAttribute(W+"val",value)); }
+        static XNamespace W = "http://schemas.openxmlformats.org/wordprocessingml/2006/main", R = "http://schemas.openxmlformats.org/officeDocument/2006/relationships", REL = "http://schemas.openxmlformats.org/package/2006/relationships", CT = "http://schemas.openxmlformats.org/package/2006/content-types";
+        static XNamespace WP = "http://schemas.openxmlformats.org/drawingml/2006/wordprocessingDrawing", A = "http://schemas.openxmlformats.org/drawingml/2006/main", PIC = "http://schemas.openxmlformats.org/drawingml/2006/picture";
+        static XElement V(string name, string value) { return new XElement(W+name,new XAttribute(W+"val",value)); }
         /// <summary>
         /// Drops characters XML 1.0 forbids so that saving does not throw. Null becomes empty.
         /// </summary>
@@ -94,42 +96,42 @@ namespace CalnoTro
         /// bidi, right justification and rtl render Arabic. The cs font covers complex script. Size
         /// is in half-points, so 26 is 13 pt. keepNext holds the paragraph with the following one.
         /// </summary>
-        internal static System.Xml.Linq.XElement P(string text,bool bold=false,bool keep=false,int size=26)
-        { return new System.Xml.Linq.XElement(W+"p",new System.Xml.Linq.XElement(W+"pPr",new System.Xml.Linq.XElement(W+"bidi"),V("jc","right"),keep?new System.Xml.Linq.XElement(W+"keepNext"):null,new System.Xml.Linq.XElement(W+"spacing",new System.Xml.Linq.XAttribute(W+"after","120"),new System.Xml.Linq.XAttribute(W+"line","300"),new System.Xml.Linq.XAttribute(W+"lineRule","auto"))),new System.Xml.Linq.XElement(W+"r",new System.Xml.Linq.XElement(W+"rPr",new System.Xml.Linq.XElement(W+"rFonts",new System.Xml.Linq.XAttribute(W+"ascii","Arial"),new System.Xml.Linq.XAttribute(W+"hAnsi","Arial"),new System.Xml.Linq.XAttribute(W+"cs","Arial")),V("sz",size.ToString()),V("szCs",size.ToString()),V("color","000000"),new System.Xml.Linq.XElement(W+"rtl"),bold?new System.Xml.Linq.XElement(W+"b"):null,bold?new System.Xml.Linq.XElement(W+"bCs"):null),new System.Xml.Linq.XElement(W+"t",new System.Xml.Linq.XAttribute(System.Xml.Linq.XNamespace.Xml+"space","preserve"),Clean(text))));
+        internal static XElement P(string text,bool bold=false,bool keep=false,int size=26)
+        { return new XElement(W+"p",new XElement(W+"pPr",new XElement(W+"bidi"),V("jc","right"),keep?new XElement(W+"keepNext"):null,new XElement(W+"spacing",new XAttribute(W+"after","120"),new XAttribute(W+"line","300"),new XAttribute(W+"lineRule","auto"))),new XElement(W+"r",new XElement(W+"rPr",new XElement(W+"rFonts",new XAttribute(W+"ascii","Arial"),new XAttribute(W+"hAnsi","Arial"),new XAttribute(W+"cs","Arial")),V("sz",size.ToString()),V("szCs",size.ToString()),V("color","000000"),new XElement(W+"rtl"),bold?new XElement(W+"b"):null,bold?new XElement(W+"bCs"):null),new XElement(W+"t",new XAttribute(XNamespace.Xml+"space","preserve"),Clean(text))));
         }
         /// <summary>
         /// Each line becomes its own paragraph. Null text yields one empty paragraph.
         /// </summary>
-        static void Text(System.Xml.Linq.XElement body,string text,bool bold=false)
+        static void Text(XElement body,string text,bool bold=false)
         { foreach(string line in (text??"").Replace("\r","").Split('\n')) body.Add(P(line,bold)); }
-        internal static System.Xml.Linq.XElement Comparison(Item item,bool answer)
+        internal static XElement Comparison(Item item,bool answer)
         {
             var q=item.Raw;
             // The table width of 8800 equals the grid 2400 + 3200 + 3200. bidiVisual lays the
             // columns out right to left.
-            var table=new System.Xml.Linq.XElement(W+"tbl",new System.Xml.Linq.XElement(W+"tblPr",new System.Xml.Linq.XElement(W+"bidiVisual"),new System.Xml.Linq.XElement(W+"tblW",new System.Xml.Linq.XAttribute(W+"w","8800"),new System.Xml.Linq.XAttribute(W+"type","dxa")),new System.Xml.Linq.XElement(W+"tblBorders",new[]{"top","left","bottom","right","insideH","insideV"}.Select(n=>new System.Xml.Linq.XElement(W+n,new System.Xml.Linq.XAttribute(W+"val","single"),new System.Xml.Linq.XAttribute(W+"sz","6"),new System.Xml.Linq.XAttribute(W+"color","D9D9D9"))))));
-            table.Add(new System.Xml.Linq.XElement(W+"tblGrid",new[]{2400,3200,3200}.Select(width=>new System.Xml.Linq.XElement(W+"gridCol",new System.Xml.Linq.XAttribute(W+"w",width)))));
+            var table=new XElement(W+"tbl",new XElement(W+"tblPr",new XElement(W+"bidiVisual"),new XElement(W+"tblW",new XAttribute(W+"w","8800"),new XAttribute(W+"type","dxa")),new XElement(W+"tblBorders",new[]{"top","left","bottom","right","insideH","insideV"}.Select(n=>new XElement(W+n,new XAttribute(W+"val","single"),new XAttribute(W+"sz","6"),new XAttribute(W+"color","D9D9D9"))))));
+            table.Add(new XElement(W+"tblGrid",new[]{2400,3200,3200}.Select(width=>new XElement(W+"gridCol",new XAttribute(W+"w",width)))));
             // cantSplit keeps a row on one page, and tblHeader repeats the header row on every
             // page.
-            Action<string[],bool> row=(values,header)=>table.Add(new System.Xml.Linq.XElement(W+"tr",new System.Xml.Linq.XElement(W+"trPr",new System.Xml.Linq.XElement(W+"cantSplit"),header?new System.Xml.Linq.XElement(W+"tblHeader"):null),values.Select((s,i)=>new System.Xml.Linq.XElement(W+"tc",new System.Xml.Linq.XElement(W+"tcPr",new System.Xml.Linq.XElement(W+"tcW",new System.Xml.Linq.XAttribute(W+"w",i==0?2400:3200),new System.Xml.Linq.XAttribute(W+"type","dxa")),V("vAlign","center"),header?new System.Xml.Linq.XElement(W+"shd",new System.Xml.Linq.XAttribute(W+"fill","EAEAEA")):null,new System.Xml.Linq.XElement(W+"tcMar",new[]{"top","bottom","left","right"}.Select(n=>new System.Xml.Linq.XElement(W+n,new System.Xml.Linq.XAttribute(W+"w","100"),new System.Xml.Linq.XAttribute(W+"type","dxa"))))),P(s,header,size:24)))));
+            Action<string[],bool> row=(values,header)=>table.Add(new XElement(W+"tr",new XElement(W+"trPr",new XElement(W+"cantSplit"),header?new XElement(W+"tblHeader"):null),values.Select((s,i)=>new XElement(W+"tc",new XElement(W+"tcPr",new XElement(W+"tcW",new XAttribute(W+"w",i==0?2400:3200),new XAttribute(W+"type","dxa")),V("vAlign","center"),header?new XElement(W+"shd",new XAttribute(W+"fill","EAEAEA")):null,new XElement(W+"tcMar",new[]{"top","bottom","left","right"}.Select(n=>new XElement(W+n,new XAttribute(W+"w","100"),new XAttribute(W+"type","dxa"))))),P(s,header,size:24)))));
             row(new[]{"وجه المقارنة",q.ComparisonNames[0],q.ComparisonNames[1]},true);
             // Needs two ComparisonNames and ComparisonPoints labels. Each label needs a pair of
             // answers.
             for(int i=0;i<q.ComparisonPoints;i++) row(new[]{q.ComparisonLabels[i],answer?q.ComparisonAnswers[i][0]:"........................",answer?q.ComparisonAnswers[i][1]:"........................"},false);
             return table;
         }
-        internal static System.Xml.Linq.XElement ImageParagraph(string rid,int index,byte[] png)
+        internal static XElement ImageParagraph(string rid,int index,byte[] png)
         { long cx,cy; using(var ms=new MemoryStream(png))using(var img=Image.FromStream(ms)){double scale=Math.Min(5_300_000.0/img.Width,5_200_000.0/img.Height);cx=(long)(img.Width*scale);cy=(long)(img.Height*scale);}
           // docPr and cNvPr ids come from the question number, so they are distinct within one
           // document.
-          return new System.Xml.Linq.XElement(W+"p",new System.Xml.Linq.XElement(W+"pPr",V("jc","center")),new System.Xml.Linq.XElement(W+"r",new System.Xml.Linq.XElement(W+"drawing",new System.Xml.Linq.XElement(WP+"inline",new System.Xml.Linq.XElement(WP+"extent",new System.Xml.Linq.XAttribute("cx",cx),new System.Xml.Linq.XAttribute("cy",cy)),new System.Xml.Linq.XElement(WP+"docPr",new System.Xml.Linq.XAttribute("id",index),new System.Xml.Linq.XAttribute("name","Question stimulus "+index),new System.Xml.Linq.XAttribute("descr","المحفز المرفق للسؤال "+index)),new System.Xml.Linq.XElement(A+"graphic",new System.Xml.Linq.XElement(A+"graphicData",new System.Xml.Linq.XAttribute("uri",PIC.NamespaceName),new System.Xml.Linq.XElement(PIC+"pic",new System.Xml.Linq.XElement(PIC+"nvPicPr",new System.Xml.Linq.XElement(PIC+"cNvPr",new System.Xml.Linq.XAttribute("id",index),new System.Xml.Linq.XAttribute("name","stimulus.png")),new System.Xml.Linq.XElement(PIC+"cNvPicPr")),new System.Xml.Linq.XElement(PIC+"blipFill",new System.Xml.Linq.XElement(A+"blip",new System.Xml.Linq.XAttribute(R+"embed",rid)),new System.Xml.Linq.XElement(A+"stretch",new System.Xml.Linq.XElement(A+"fillRect"))),new System.Xml.Linq.XElement(PIC+"spPr",new System.Xml.Linq.XElement(A+"xfrm",new System.Xml.Linq.XElement(A+"off",new System.Xml.Linq.XAttribute("x",0),new System.Xml.Linq.XAttribute("y",0)),new System.Xml.Linq.XElement(A+"ext",new System.Xml.Linq.XAttribute("cx",cx),new System.Xml.Linq.XAttribute("cy",cy))),new System.Xml.Linq.XElement(A+"prstGeom",new System.Xml.Linq.XAttribute("prst","rect"),new System.Xml.Linq.XElement(A+"avLst"))))))))));
+          return new XElement(W+"p",new XElement(W+"pPr",V("jc","center")),new XElement(W+"r",new XElement(W+"drawing",new XElement(WP+"inline",new XElement(WP+"extent",new XAttribute("cx",cx),new XAttribute("cy",cy)),new XElement(WP+"docPr",new XAttribute("id",index),new XAttribute("name","Question stimulus "+index),new XAttribute("descr","المحفز المرفق للسؤال "+index)),new XElement(A+"graphic",new XElement(A+"graphicData",new XAttribute("uri",PIC.NamespaceName),new XElement(PIC+"pic",new XElement(PIC+"nvPicPr",new XElement(PIC+"cNvPr",new XAttribute("id",index),new XAttribute("name","stimulus.png")),new XElement(PIC+"cNvPicPr")),new XElement(PIC+"blipFill",new XElement(A+"blip",new XAttribute(R+"embed",rid)),new XElement(A+"stretch",new XElement(A+"fillRect"))),new XElement(PIC+"spPr",new XElement(A+"xfrm",new XElement(A+"off",new XAttribute("x",0),new XAttribute("y",0)),new XElement(A+"ext",new XAttribute("cx",cx),new XAttribute("cy",cy))),new XElement(A+"prstGeom",new XAttribute("prst","rect"),new XElement(A+"avLst"))))))))));
         }
         /// <summary>
         /// Each entry stream is disposed before the next CreateEntry, because a zip in Create mode
         /// can have only one entry open for writing.
         /// </summary>
-        static void Xml(System.IO.Compression.ZipArchive z,string name,System.Xml.Linq.XElement root)
-        { using(var s=z.CreateEntry(name).Open())new System.Xml.Linq.XDocument(new System.Xml.Linq.XDeclaration("1.0","UTF-8","yes"),root).Save(s); }
+        static void Xml(ZipArchive z,string name,XElement root)
+        { using(var s=z.CreateEntry(name).Open())new XDocument(new XDeclaration("1.0","UTF-8","yes"),root).Save(s); }
         public static void Export(Bank bank,Draft draft,string path,bool answers)
         {
             // Validation runs before any file is created.
@@ -145,18 +147,18 @@ namespace CalnoTro
             // after a failure.
             string temp=path+"."+Guid.NewGuid().ToString("N")+".tmp";
             try{
-            using(var z=System.IO.Compression.ZipFile.Open(temp,System.IO.Compression.ZipArchiveMode.Create))
+            using(var z=ZipFile.Open(temp,ZipArchiveMode.Create))
             {
-                var ct=new System.Xml.Linq.XElement(CT+"Types",new System.Xml.Linq.XElement(CT+"Default",new System.Xml.Linq.XAttribute("Extension","rels"),new System.Xml.Linq.XAttribute("ContentType","application/vnd.openxmlformats-package.relationships+xml")),new System.Xml.Linq.XElement(CT+"Default",new System.Xml.Linq.XAttribute("Extension","xml"),new System.Xml.Linq.XAttribute("ContentType","application/xml")),new System.Xml.Linq.XElement(CT+"Default",new System.Xml.Linq.XAttribute("Extension","png"),new System.Xml.Linq.XAttribute("ContentType","image/png")));
+                var ct=new XElement(CT+"Types",new XElement(CT+"Default",new XAttribute("Extension","rels"),new XAttribute("ContentType","application/vnd.openxmlformats-package.relationships+xml")),new XElement(CT+"Default",new XAttribute("Extension","xml"),new XAttribute("ContentType","application/xml")),new XElement(CT+"Default",new XAttribute("Extension","png"),new XAttribute("ContentType","image/png")));
                 // Overrides must cover exactly the parts written at the end. Images are typed by
                 // the png Default.
-                foreach(var part in new[]{"document","styles","header1"}) ct.Add(new System.Xml.Linq.XElement(CT+"Override",new System.Xml.Linq.XAttribute("PartName","/word/"+part+".xml"),new System.Xml.Linq.XAttribute("ContentType",part=="document"?"application/vnd.openxmlformats-officedocument.wordprocessingml.document.main+xml":part=="styles"?"application/vnd.openxmlformats-officedocument.wordprocessingml.styles+xml":"application/vnd.openxmlformats-officedocument.wordprocessingml.header+xml")));
+                foreach(var part in new[]{"document","styles","header1"}) ct.Add(new XElement(CT+"Override",new XAttribute("PartName","/word/"+part+".xml"),new XAttribute("ContentType",part=="document"?"application/vnd.openxmlformats-officedocument.wordprocessingml.document.main+xml":part=="styles"?"application/vnd.openxmlformats-officedocument.wordprocessingml.styles+xml":"application/vnd.openxmlformats-officedocument.wordprocessingml.header+xml")));
                 Xml(z,"[Content_Types].xml",ct);
-                Xml(z,"_rels/.rels",new System.Xml.Linq.XElement(REL+"Relationships",new System.Xml.Linq.XElement(REL+"Relationship",new System.Xml.Linq.XAttribute("Id","rId1"),new System.Xml.Linq.XAttribute("Type",R.NamespaceName+"/officeDocument"),new System.Xml.Linq.XAttribute("Target","word/document.xml"))));
+                Xml(z,"_rels/.rels",new XElement(REL+"Relationships",new XElement(REL+"Relationship",new XAttribute("Id","rId1"),new XAttribute("Type",R.NamespaceName+"/officeDocument"),new XAttribute("Target","word/document.xml"))));
                 // The ids "styles" and "header" are referenced by name. The header id must match
                 // the headerReference in sectPr.
-                var docRels=new System.Xml.Linq.XElement(REL+"Relationships",new System.Xml.Linq.XElement(REL+"Relationship",new System.Xml.Linq.XAttribute("Id","styles"),new System.Xml.Linq.XAttribute("Type",R.NamespaceName+"/styles"),new System.Xml.Linq.XAttribute("Target","styles.xml")),new System.Xml.Linq.XElement(REL+"Relationship",new System.Xml.Linq.XAttribute("Id","header"),new System.Xml.Linq.XAttribute("Type",R.NamespaceName+"/header"),new System.Xml.Linq.XAttribute("Target","header1.xml")));
-                var body=new System.Xml.Linq.XElement(W+"body");
+                var docRels=new XElement(REL+"Relationships",new XElement(REL+"Relationship",new XAttribute("Id","styles"),new XAttribute("Type",R.NamespaceName+"/styles"),new XAttribute("Target","styles.xml")),new XElement(REL+"Relationship",new XAttribute("Id","header"),new XAttribute("Type",R.NamespaceName+"/header"),new XAttribute("Target","header1.xml")));
+                var body=new XElement(W+"body");
                 // pStyle goes first because pPr children have a fixed schema order.
                 var title=P(draft.Plan.Title+(answers?" دليل الإجابة":" نسخة الطالب"),true,true,34);title.Element(W+"pPr").AddFirst(V("pStyle","Title"));body.Add(title);
                 body.Add(P(draft.Plan.School,size:26),P("الصف "+draft.Plan.Grade+" | الفصل الأول | الوحدات "+string.Join("، ",draft.Plan.Units.OrderBy(x=>x)),size:26),P("مسودة من إعداد المعلم — ليست نموذج نهاية فصل معتمدًا",size:22));
@@ -174,7 +176,7 @@ namespace CalnoTro
                         // The third question becomes image3 and media/stimulus3.png.
                         string rid="image"+(i+1), part="media/stimulus"+(i+1)+".png";
                         using(var s=z.CreateEntry("word/"+part).Open()) s.Write(png,0,png.Length);
-                        docRels.Add(new System.Xml.Linq.XElement(REL+"Relationship",new System.Xml.Linq.XAttribute("Id",rid),new System.Xml.Linq.XAttribute("Type",R.NamespaceName+"/image"),new System.Xml.Linq.XAttribute("Target",part)));
+                        docRels.Add(new XElement(REL+"Relationship",new XAttribute("Id",rid),new XAttribute("Type",R.NamespaceName+"/image"),new XAttribute("Target",part)));
                         body.Add(ImageParagraph(rid,i+1,png));
                     }
                     // Reads Options at indexes 0 to 3, so four options are required. d.Correct
@@ -200,12 +202,12 @@ namespace CalnoTro
                 }
                 // sectPr must be the last child of body. Page size is A4 in twips, and 1440 twips
                 // is one inch.
-                body.Add(new System.Xml.Linq.XElement(W+"sectPr",new System.Xml.Linq.XElement(W+"headerReference",new System.Xml.Linq.XAttribute(W+"type","default"),new System.Xml.Linq.XAttribute(R+"id","header")),new System.Xml.Linq.XElement(W+"pgSz",new System.Xml.Linq.XAttribute(W+"w","11906"),new System.Xml.Linq.XAttribute(W+"h","16838")),new System.Xml.Linq.XElement(W+"pgMar",new System.Xml.Linq.XAttribute(W+"top","1134"),new System.Xml.Linq.XAttribute(W+"bottom","1134"),new System.Xml.Linq.XAttribute(W+"left","1440"),new System.Xml.Linq.XAttribute(W+"right","1440"),new System.Xml.Linq.XAttribute(W+"header","400"),new System.Xml.Linq.XAttribute(W+"footer","400"))));
+                body.Add(new XElement(W+"sectPr",new XElement(W+"headerReference",new XAttribute(W+"type","default"),new XAttribute(R+"id","header")),new XElement(W+"pgSz",new XAttribute(W+"w","11906"),new XAttribute(W+"h","16838")),new XElement(W+"pgMar",new XAttribute(W+"top","1134"),new XAttribute(W+"bottom","1134"),new XAttribute(W+"left","1440"),new XAttribute(W+"right","1440"),new XAttribute(W+"header","400"),new XAttribute(W+"footer","400"))));
                 // Written after the loop so that docRels already holds every image relationship
                 // added above.
-                Xml(z,"word/document.xml",new System.Xml.Linq.XElement(W+"document",new System.Xml.Linq.XAttribute(System.Xml.Linq.XNamespace.Xmlns+"w",W),new System.Xml.Linq.XAttribute(System.Xml.Linq.XNamespace.Xmlns+"r",R),body));Xml(z,"word/_rels/document.xml.rels",docRels);
-                Xml(z,"word/styles.xml",new System.Xml.Linq.XElement(W+"styles",new System.Xml.Linq.XElement(W+"style",new System.Xml.Linq.XAttribute(W+"type","paragraph"),new System.Xml.Linq.XAttribute(W+"styleId","Title"),V("name","Title"),new System.Xml.Linq.XElement(W+"rPr",V("color","000000"),new System.Xml.Linq.XElement(W+"b")))));
-                Xml(z,"word/header1.xml",new System.Xml.Linq.XElement(W+"hdr",P(Evaluation.IsDemo?"نسخة تجريبية للمراجعة فقط — معيار 0.15.2":"معيار 0.15.2 — مسودة إعداد المعلم",size:18)));
+                Xml(z,"word/document.xml",new XElement(W+"document",new XAttribute(XNamespace.Xmlns+"w",W),new XAttribute(XNamespace.Xmlns+"r",R),body));Xml(z,"word/_rels/document.xml.rels",docRels);
+                Xml(z,"word/styles.xml",new XElement(W+"styles",new XElement(W+"style",new XAttribute(W+"type","paragraph"),new XAttribute(W+"styleId","Title"),V("name","Title"),new XElement(W+"rPr",V("color","000000"),new XElement(W+"b")))));
+                Xml(z,"word/header1.xml",new XElement(W+"hdr",P(Evaluation.IsDemo?"نسخة تجريبية للمراجعة فقط — معيار 0.15.2":"معيار 0.15.2 — مسودة إعداد المعلم",size:18)));
             }
             // Reached only after the zip is disposed, so the finished package is complete before
             // it touches path. An existing file is swapped in by Replace and a new one is moved

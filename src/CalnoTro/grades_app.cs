@@ -25,7 +25,7 @@ public static class SafeDocuments {
     /// Streams that can seek are rejected up front. Other streams are counted while copying. A
     /// total of exactly maximum is still accepted.
     /// </summary>
-    public static byte[] Bytes(System.IO.Stream input,int maximum){if(input.CanSeek&&input.Length>maximum)throw new InvalidDataException("الملف أكبر من الحد المسموح.");
+    public static byte[] Bytes(Stream input,int maximum){if(input.CanSeek&&input.Length>maximum)throw new InvalidDataException("الملف أكبر من الحد المسموح.");
         using(var m=new MemoryStream()){var buffer=new byte[8192];int n;while((n=input.Read(buffer,0,buffer.Length))>0){if(m.Length+n>maximum)throw new InvalidDataException("الملف أكبر من الحد المسموح.");m.Write(buffer,0,n);}return m.ToArray();}
     }
     /// <summary>
@@ -57,7 +57,7 @@ public static class SafeDocuments {
             expanded+=entry.Length;if(entry.Length>MaxPart||expanded>MaxExpanded||(entry.Length>1000000&&entry.Length>Math.Max(1,entry.CompressedLength)*1000))throw new InvalidDataException("حجم قالب Word بعد فك الضغط غير مسموح.");
             string lower=n.ToLowerInvariant();if(lower.Contains("vbaproject")||lower.Contains("activex")||lower.Contains("embeddings/")||lower.Contains("oleobject")||lower.EndsWith(".bin"))throw new InvalidDataException("القالب يحتوي محتوى تنفيذيًا أو كائنًا مضمّنًا غير مسموح.");
             // Directory entries end in '/' and skip the extension whitelist.
-            if(!n.EndsWith("/")){var ext=System.IO.Path.GetExtension(n).ToLowerInvariant();string[] allowed={".xml",".rels",".png",".jpg",".jpeg",".gif",".bmp",".emf",".wmf"};if(!allowed.Contains(ext))throw new InvalidDataException("نوع جزء غير مسموح داخل قالب Word.");
+            if(!n.EndsWith("/")){var ext=Path.GetExtension(n).ToLowerInvariant();string[] allowed={".xml",".rels",".png",".jpg",".jpeg",".gif",".bmp",".emf",".wmf"};if(!allowed.Contains(ext))throw new InvalidDataException("نوع جزء غير مسموح داخل قالب Word.");
                 if(ext==".xml"||ext==".rels"){using(Stream st=entry.Open()){foreach(var element in Xml(st).Descendants()){string ln=element.Name.LocalName;string[] blocked={"altChunk","object","OLEObject","control","attachedTemplate","subDoc"};if(blocked.Contains(ln))throw new InvalidDataException("القالب يحتوي عنصر Word نشطًا غير مسموح.");
                     // Only the first word of a field instruction is compared. An empty instruction
                     // yields a null token and is rejected.
